@@ -95,10 +95,11 @@ internal sealed class BattlePanel : Form
         Process game = null;
         foreach (Process process in Process.GetProcesses())
         {
+            bool found = false;
             // Processes whose main module can't be read are passed over.
-            try { if (game == null && FiveMatchTelemetry.IsExecutable(process.MainModule.FileName, root)) { game = process; continue; } }
+            try { found = game == null && FiveMatchTelemetry.IsExecutable(process.MainModule.FileName, root); }
             catch { }
-            process.Dispose();
+            if (found) game = process; else process.Dispose();
         }
         if (game == null) { status.Text = match == null ? "已登录，等待游戏启动…" : "游戏已退出，保留最后一局。"; return; }
         using (game)
