@@ -12,6 +12,7 @@ public class SignInTests : IDisposable
     public SignInTests()
     {
         // The saved site address and session go to a folder of the test's own.
+        Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         LoginSession.IsolatedTestPath = Path.Combine(home, "session.bin");
     }
@@ -20,7 +21,7 @@ public class SignInTests : IDisposable
     {
         LoginSession.IsolatedTestPath = null;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-        if (Directory.Exists(home)) Directory.Delete(home, true);
+        Directory.Delete(home, true);
     }
 
     [Fact]
@@ -39,7 +40,6 @@ public class SignInTests : IDisposable
     [Fact]
     public void SignInAgainstTheSiteUnlocksAndIsRemembered()
     {
-        Directory.CreateDirectory(home);
         string document = Path.Combine(home, "password.json");
         File.WriteAllText(document, "{\"version\":3,\"mode\":\"fixed\",\"username\":\"lab\",\"password\":\"s3cret\",\"period_seconds\":0}");
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -85,10 +85,9 @@ public class SignInTests : IDisposable
     [Fact]
     public void PackageCheckWritesPass()
     {
-        string output = Path.Combine(Path.GetTempPath(), "syncer-check-" + Guid.NewGuid().ToString("N") + ".txt");
+        string output = Path.Combine(home, "check.txt");
         Assert.Equal(0, PackageCheck.Run(output));
         Assert.StartsWith("PASS ", File.ReadAllText(output));
-        File.Delete(output);
     }
 
     [Fact]
