@@ -184,8 +184,9 @@ namespace 同步器 {
             // distances are compared to avoid a square root.
             float hitRadius = Math.Max(12f, PortraitDiameter / 2f + 2f);
             float best = hitRadius * hitRadius;
-            // Hit testing uses hero positions even when portraits are hidden.
-            if (art != null && mapRect.Contains(e.Location)) {
+            // Hit testing uses hero positions even when portraits are hidden, but not while the
+            // panel display is off and no map is drawn.
+            if (PanelDisplayEnabled && art != null && mapRect.Contains(e.Location)) {
                 foreach (OfflineMapTracks.Marker marker in markers) {
                     HeroPosition.SceneHero hero = marker.Hero;
                     PointF p = Map(new PointF((float)hero.X, (float)hero.Y));
