@@ -1,13 +1,8 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.IO;
-using Timer=System.Windows.Forms.Timer;
 using System.Net;
-using System.Net.Http;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
-using System.Windows.Forms;
 
 static class CloudflareAuth
 {
