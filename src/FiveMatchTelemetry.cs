@@ -93,15 +93,15 @@ internal static class FiveMatchTelemetry
             // NumberStyles.None rejects signs and spaces. Only lines that start with a bare
             // non-negative sample count are kept.
             if (f.Length < 2 || !long.TryParse(f[0], NumberStyles.None, CultureInfo.InvariantCulture, out sample)) continue;
-            int slot, typ, id, x, y, hp;
+            int slot, template, id, x, y, hp, participants;
             switch (f[1])
             {
                 case "READY": frame.Ready = true; break;
                 case "SPAWN":
                     // Only slots 11 to 15 are accepted, and the first SPAWN for a slot wins. Later
                     // ones for that slot are ignored.
-                    if (f.Length >= 10 && f[7] == "2" && (f[8] == "1" || f[8] == "0") && Number(f[2], out slot) && slot >= 11 && slot <= 15 && Number(f[3], out typ) && Number(f[4], out id) && Number(f[5], out x) && Number(f[6], out y) && !frame.Heroes.ContainsKey(slot))
-                        frame.Heroes.Add(slot, new Hero { Slot = slot, Template = typ, Id = id, X = x, Y = y, HasPosition = true });
+                    if (f.Length >= 10 && f[7] == "2" && (f[8] == "1" || f[8] == "0") && Number(f[2], out slot) && slot >= 11 && slot <= 15 && Number(f[3], out template) && Number(f[4], out id) && Number(f[5], out x) && Number(f[6], out y) && !frame.Heroes.ContainsKey(slot))
+                        frame.Heroes.Add(slot, new Hero { Slot = slot, Template = template, Id = id, X = x, Y = y, HasPosition = true });
                     break;
                 case "STATE":
                     Hero observed;
@@ -134,14 +134,14 @@ internal static class FiveMatchTelemetry
                     break;
                 case "STOPPED": frame.Stopped = true; frame.StopReason = f.Length >= 3 ? f[2] : null; break;
                 case "AI_CONTROL":
-                    // The participant count is read into hp and must lie between 0 and 20. An Ack
-                    // of "-" keeps the previous Ack.
-                    if (f.Length >= 6 && (f[2] == "auto" || f[2] == "on" || f[2] == "off") && Number(f[4], out hp) && hp >= 0 && hp <= 20)
+                    // The participant count must lie between 0 and 20. An Ack of "-" keeps the
+                    // previous Ack.
+                    if (f.Length >= 6 && (f[2] == "auto" || f[2] == "on" || f[2] == "off") && Number(f[4], out participants) && participants >= 0 && participants <= 20)
                     {
                         frame.HasControl = true;
                         frame.Mode = f[2];
                         frame.ControlEnabled = f[3] == "1";
-                        frame.Participants = hp;
+                        frame.Participants = participants;
                         if (f[5] != "-") frame.Ack = f[5];
                     }
                     break;

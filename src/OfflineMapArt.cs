@@ -19,9 +19,9 @@ namespace 同步器
             {
                 // The first header int is skipped. Only a 128×128 tile grid is accepted, giving a
                 // 12800×12800 world at 100 units per tile.
-                reader.ReadInt32(); int tiles = reader.ReadInt32(), tileHeight = reader.ReadInt32();
-                if (tiles != 128 || tileHeight != 128) throw new InvalidDataException("地图尺寸与已验证的 sanguo_b 不符。");
-                WorldWidth = tiles * 100; WorldHeight = tileHeight * 100;
+                reader.ReadInt32(); int tileColumns = reader.ReadInt32(), tileRows = reader.ReadInt32();
+                if (tileColumns != 128 || tileRows != 128) throw new InvalidDataException("地图尺寸与已验证的 sanguo_b 不符。");
+                WorldWidth = tileColumns * 100; WorldHeight = tileRows * 100;
             }
             using (System.Drawing.Image source = System.Drawing.Image.FromFile(Path.Combine(root, @"resource\sanguo\ui\sanguo_b.map.bmp")))
             {
