@@ -115,14 +115,13 @@ internal sealed class HeroSkillCatalog : IDisposable
         if (pending == null) return;
         using (Bitmap sheet = EmbeddedAssets.Bitmap(sheetPath))
         {
-            int size = cellSize, cols = columns;
             Rectangle bounds = new Rectangle(Point.Empty, sheet.Size);
             foreach (Entry entry in pending)
             {
                 if (icons.ContainsKey(entry.Cell)) continue;
                 // Cells run row by row. With 10 columns of size 32, cell 23 is column 3, row 2, at
                 // (96, 64).
-                Rectangle crop = new Rectangle(entry.Cell % cols * size, entry.Cell / cols * size, size, size);
+                Rectangle crop = new Rectangle(entry.Cell % columns * cellSize, entry.Cell / columns * cellSize, cellSize, cellSize);
                 // Cells outside the sheet are skipped and not cached, so they are tried again on
                 // the next request.
                 if (!bounds.Contains(crop)) continue;

@@ -128,10 +128,9 @@ namespace 同步器 {
             // 轨迹线（先画，被头像压在下面）
             portraitBoxes.Clear();
             foreach (OfflineMapTracks.Marker marker in markers) {
-                Color color = marker.TrackColor;
                 if (ShowGoals && marker.Trail != null && marker.Trail.Length > 1) {
                     PointF[] points = marker.Trail.Select(p => Map(p)).ToArray();
-                    using (Pen pen = new Pen(color, compact ? 1.2f : 2f) { DashStyle = DashStyle.Dash, EndCap = LineCap.ArrowAnchor }) g.DrawLines(pen, points);
+                    using (Pen pen = new Pen(marker.TrackColor, compact ? 1.2f : 2f) { DashStyle = DashStyle.Dash, EndCap = LineCap.ArrowAnchor }) g.DrawLines(pen, points);
                 }
             }
             foreach (HeroPosition.SceneWard ward in wards)
